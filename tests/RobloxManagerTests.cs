@@ -51,6 +51,25 @@ namespace SybeRel.Core.Tests
         }
 
         [Fact]
+        public void LaunchRobloxSafe_StartsTheInstalledClient_ElseFails()
+        {
+            Assert.False(RobloxManager.LaunchRobloxSafe());
+
+            // "yes" runs until it is killed, with no arguments, as the client is started.
+            string exe = InstallClient("a", "/usr/bin/yes");
+            try
+            {
+                Assert.True(RobloxManager.LaunchRobloxSafe());
+                Assert.True(WaitFor(() => Process.GetProcessesByName("RobloxPlayerBeta").Length > 0));
+                Assert.True(File.Exists(SettingsFile(exe)));
+            }
+            finally
+            {
+                RobloxManager.KillRobloxProcesses();
+            }
+        }
+
+        [Fact]
         public void ClearCacheAndFixLogin_RemovesLoginFolders_AndKeepsTheMapCache()
         {
             string[] targets =
@@ -76,6 +95,38 @@ namespace SybeRel.Core.Tests
             Assert.Contains("(5 مجلدات)", result.Message);
             Assert.All(targets, target => Assert.False(Directory.Exists(target)));
             Assert.True(File.Exists(map));
+        }
+
+        [Fact]
+        public void SetupPersistentMapCache_MovesMapsToTheStore_AndLinksTheTempFolderToIt()
+        {
+            const string store = "/Roblox_Maps_Cache/http";
+            string http = Path.Combine(TempRoblox, "http");
+            Directory.CreateDirectory(Path.Combine(http, "maps"));
+            File.WriteAllText(Path.Combine(http, "maps", "new.bin"), "new");
+            File.WriteAllText(Path.Combine(http, "kept.bin"), "temp copy");
+            Directory.CreateDirectory(store);
+            File.WriteAllText(Path.Combine(store, "kept.bin"), "store copy");
+            try
+            {
+                OperationResult result = RobloxManager.SetupPersistentMapCache();
+
+                Assert.True(result.Success);
+                Assert.Contains(store, result.Message);
+                Assert.Equal("new", File.ReadAllText(Path.Combine(store, "maps", "new.bin")));
+                Assert.Equal("store copy", File.ReadAllText(Path.Combine(store, "kept.bin")));
+                Assert.True(new DirectoryInfo(http).Attributes.HasFlag(FileAttributes.ReparsePoint));
+                Assert.Equal("new", File.ReadAllText(Path.Combine(http, "maps", "new.bin")));
+
+                // A second run keeps the link and the files in the store.
+                Assert.True(RobloxManager.SetupPersistentMapCache().Success);
+                Assert.Equal("new", File.ReadAllText(Path.Combine(store, "maps", "new.bin")));
+                Assert.True(new DirectoryInfo(http).Attributes.HasFlag(FileAttributes.ReparsePoint));
+            }
+            finally
+            {
+                Directory.Delete("/Roblox_Maps_Cache", true);
+            }
         }
 
         [Fact]
