@@ -402,9 +402,9 @@ namespace SybeRel.Core
                             cmdLine = process.MainModule?.FileName ?? "";
                         } catch { }
 
-                        // Processes whose image path cannot be read give an empty string and are
-                        // treated as matches, as are paths containing "Roblox" in any case.
-                        if (string.IsNullOrEmpty(cmdLine) || cmdLine.IndexOf("Roblox", StringComparison.OrdinalIgnoreCase) >= 0)
+                        // Only paths containing "Roblox" in any case match; a process whose image
+                        // path cannot be read belongs to another application and is left running.
+                        if (cmdLine.IndexOf("Roblox", StringComparison.OrdinalIgnoreCase) >= 0)
                         {
                             process.Kill();
                             process.WaitForExit(500);

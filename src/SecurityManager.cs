@@ -154,9 +154,9 @@ namespace SybeRel.Core
                             string pName = proc.ProcessName.ToLower();
                             foreach (var blocked in blockedProcesses)
                             {
-                                // Matching is by substring on the lowercased name, so any process
-                                // whose name contains a blocked entry is flagged.
-                                if (pName.Contains(blocked))
+                                // Matching is by the whole lowercased name, so a process whose name
+                                // only contains a short entry such as "ida" is not flagged.
+                                if (pName == blocked)
                                 {
                                     OnThreat($"تم رصد أداة تتبع محظورة: {proc.ProcessName}");
                                     break;
