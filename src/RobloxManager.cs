@@ -131,7 +131,7 @@ namespace SybeRel.Core
                 {
                     // Starting through explorer.exe launches the client as a separate shell
                     // process instead of a child of this one.
-                    Process.Start("explorer.exe", $"\"{exePath}\"");
+                    Process.Start("explorer.exe", $"\"{exePath}\"")?.Dispose();
                     return true;
                 }
             }
@@ -145,7 +145,7 @@ namespace SybeRel.Core
             {
                 // Used when no executable was found or the direct start threw; it needs the roblox
                 // protocol to be registered.
-                Process.Start("roblox://");
+                Process.Start("roblox://")?.Dispose();
                 return true;
             }
             catch
@@ -171,7 +171,7 @@ namespace SybeRel.Core
                         UseShellExecute = false
                     };
                     // Started without waiting; the deletes below do not depend on it finishing.
-                    Process.Start(dnsPs);
+                    Process.Start(dnsPs)?.Dispose();
                 }
                 catch { }
 
@@ -183,7 +183,7 @@ namespace SybeRel.Core
                         UseShellExecute = false
                     };
                     // Also not awaited, and failures such as missing rights are ignored.
-                    Process.Start(timePs);
+                    Process.Start(timePs)?.Dispose();
                 }
                 catch { }
 
@@ -316,12 +316,15 @@ namespace SybeRel.Core
                             // Delete temp directory
                             Directory.Delete(tempHttpPath, true);
                         }
-                        catch { }
+                        catch (Exception ex)
+                        {
+                            return new OperationResult(false, "حدث خطأ أثناء نقل كاش الخرائط: " + ex.Message);
+                        }
                     }
                 }
 
-                // The junction is made only when no link exists and the folder is gone. If the
-                // move or delete above failed, the plain folder stays and no link is attempted.
+                // The junction is made only when no link exists and the folder is gone; a failed
+                // move or delete above has already returned its error.
                 if (!junctionExists && !Directory.Exists(tempHttpPath))
                 {
                     // Use CMD to create junction (Symbolic link for folders)
@@ -330,12 +333,14 @@ namespace SybeRel.Core
                         CreateNoWindow = true,
                         UseShellExecute = false
                     };
-                    Process p = Process.Start(psi);
-                    if (p != null)
+                    using (Process p = Process.Start(psi))
                     {
-                        // Waits up to three seconds for mklink; the result is not checked, so the
-                        // success message is returned even if the link was not made.
-                        p.WaitForExit(3000);
+                        // Waits up to three seconds for mklink; a timeout or a failing exit code
+                        // means the link was not made.
+                        if (p == null || !p.WaitForExit(3000) || p.ExitCode != 0)
+                        {
+                            return new OperationResult(false, "تعذر إنشاء رابط مجلد كاش الخرائط على القرص الثابت.");
+                        }
                     }
                 }
 
@@ -383,6 +388,7 @@ namespace SybeRel.Core
                         process.WaitForExit(1000);
                     }
                     catch { }
+                    finally { process.Dispose(); }
                 }
             }
 
@@ -411,6 +417,7 @@ namespace SybeRel.Core
                         }
                     }
                     catch { }
+                    finally { process.Dispose(); }
                 }
             }
             catch { }

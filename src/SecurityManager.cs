@@ -138,7 +138,10 @@ namespace SybeRel.Core
                     }
 
                     bool isRemoteDebuggerPresent = false;
-                    CheckRemoteDebuggerPresent(Process.GetCurrentProcess().Handle, ref isRemoteDebuggerPresent);
+                    using (Process self = Process.GetCurrentProcess())
+                    {
+                        CheckRemoteDebuggerPresent(self.Handle, ref isRemoteDebuggerPresent);
+                    }
                     if (isRemoteDebuggerPresent)
                     {
                         OnThreat("تم رصد محاولة تتبع عن بعد (Remote Debugger).");
@@ -164,6 +167,7 @@ namespace SybeRel.Core
                             }
                         }
                         catch { }
+                        finally { proc.Dispose(); }
                     }
                 }
                 catch { }
