@@ -401,16 +401,16 @@ namespace SybeRel.Core
                     try
                     {
                         // Check if it is Roblox's webview2
-                        string cmdLine = "";
+                        string imagePath = "";
                         try {
                             // Reading MainModule can throw for processes of another bitness or
                             // user, so the error is swallowed and the path stays empty.
-                            cmdLine = process.MainModule?.FileName ?? "";
+                            imagePath = process.MainModule?.FileName ?? "";
                         } catch { }
 
                         // Only paths containing "Roblox" in any case match; a process whose image
                         // path cannot be read belongs to another application and is left running.
-                        if (cmdLine.IndexOf("Roblox", StringComparison.OrdinalIgnoreCase) >= 0)
+                        if (imagePath.IndexOf("Roblox", StringComparison.OrdinalIgnoreCase) >= 0)
                         {
                             process.Kill();
                             process.WaitForExit(500);
