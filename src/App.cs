@@ -21,7 +21,7 @@ namespace SybeRel.Core
             // The main window opens only after the server accepts the saved or the entered key.
             string savedKey = LicenseManager.LoadCachedKey();
             bool licensed = !string.IsNullOrEmpty(savedKey) && LicenseManager.VerifyLicense(savedKey, false).Success;
-            new App().Run(licensed ? (Window)new MainWindow() : new ActivationWindow());
+            new App().Run(licensed ? new MainWindow() : new ActivationWindow());
         }
 
         public static StackPanel CreatePanel(Window window, string title)
